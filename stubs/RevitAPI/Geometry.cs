@@ -51,6 +51,16 @@ namespace Autodesk.Revit.DB
             return Multiply(-1);
         }
 
+        public static XYZ operator +(XYZ a, XYZ b)
+        {
+            return a.Add(b);
+        }
+
+        public static XYZ operator -(XYZ a, XYZ b)
+        {
+            return a.Subtract(b);
+        }
+
         public double GetLength()
         {
             return Math.Sqrt(X * X + Y * Y + Z * Z);

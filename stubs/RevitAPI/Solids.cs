@@ -6,8 +6,38 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
+    /// <summary>
+    /// A vertical prism: XY polygons, outlines and holes alike (filled even-odd), between two
+    /// elevations.
+    /// </summary>
+    internal class Prism
+    {
+        internal Prism(List<List<XYZ>> polygons, double bottom, double top)
+        {
+            Polygons = polygons;
+            Bottom = bottom;
+            Top = top;
+        }
+
+        internal List<List<XYZ>> Polygons { get; }
+
+        internal double Bottom { get; }
+
+        internal double Top { get; }
+    }
+
+    /// <summary>
+    /// One or more prisms, which is all this add-in makes.
+    /// </summary>
     public class Solid : GeometryObject
     {
+        internal Solid(IEnumerable<Prism> pieces)
+        {
+            Pieces = pieces.ToList();
+        }
+
+        internal List<Prism> Pieces { get; }
+
         public FaceArray Faces => throw new NotImplementedException();
 
         public EdgeArray Edges => throw new NotImplementedException();
@@ -104,9 +134,19 @@ namespace Autodesk.Revit.DB
 
     public static class GeometryCreationUtilities
     {
+        /// <summary>
+        /// Only extrusions along plus or minus Z; arcs are tessellated.
+        /// </summary>
         public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist)
         {
-            throw new NotImplementedException();
+            if (Math.Abs(extrusionDir.Normalize().Z) < 1 - 1e-9 || extrusionDist <= 0 || profileLoops.Any(l => l.IsOpen()))
+            {
+                throw new ArgumentException("Only closed loops extruded along Z by a positive distance are supported.");
+            }
+            var polygons = profileLoops.Select(l => l.SelectMany(c => c.Tessellate().Skip(1)).ToList()).ToList();
+            var z = profileLoops.First().First().GetEndPoint(0).Z;
+            var other = z + Math.Sign(extrusionDir.Z) * extrusionDist;
+            return new Solid(new[] { new Prism(polygons, Math.Min(z, other), Math.Max(z, other)) });
         }
     }
 

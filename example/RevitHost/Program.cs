@@ -1,0 +1,9 @@
+namespace RevitHost
+{
+    static class Program
+    {
+        static void Main(string[] args)
+        {
+        }
+    }
+}
