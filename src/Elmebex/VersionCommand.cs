@@ -18,8 +18,9 @@ namespace Elmebex
     {
         /// <summary>
         /// Https URL containing all plugin version information, sorted in descending order (newest at the top).
+        /// The environment variable ELMEBEX_VERSION_LIST_URL overrides it when set.
         /// </summary>
-        private const string VersionListUrl = "https://plugins.example/api/PluginFile/ElmebexVersionList?orderByDate=true";
+        private static readonly string VersionListUrl = Environment.GetEnvironmentVariable("ELMEBEX_VERSION_LIST_URL") ?? "https://plugins.example/api/PluginFile/ElmebexVersionList?orderByDate=true";
 
         /// <summary>
         /// Command class
