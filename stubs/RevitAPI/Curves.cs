@@ -203,11 +203,26 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// The loop moved sideways by the distance, in the plane whose normal is given.
+        /// The loop moved sideways by the distance, along each curve's direction crossed with the
+        /// normal, its corners mitred; the loop lies in a horizontal plane and arcs are tessellated.
         /// </summary>
         public static CurveLoop CreateViaOffset(CurveLoop original, double offsetDist, XYZ normal)
         {
-            throw new NotImplementedException();
+            var points = original.SelectMany(c => c.Tessellate().Skip(1)).ToList();
+            int n = points.Count;
+            var moved = new List<XYZ>();
+            for (int i = 0; i < n; i++)
+            {
+                var e0 = points[i].Subtract(points[(i + n - 1) % n]).Normalize();
+                var e1 = points[(i + 1) % n].Subtract(points[i]).Normalize();
+                var o0 = e0.CrossProduct(normal).Normalize().Multiply(offsetDist);
+                var d = e1.CrossProduct(normal).Normalize().Multiply(offsetDist).Subtract(o0);
+                // Where the two moved sides meet: o0 + t e0 = o1 + s e1.
+                var cross = e0.X * e1.Y - e0.Y * e1.X;
+                var t = Math.Abs(cross) < 1e-9 ? 0 : (d.X * e1.Y - d.Y * e1.X) / cross;
+                moved.Add(points[i].Add(o0).Add(e0.Multiply(t)));
+            }
+            return Create(moved.Select((p, i) => (Curve)Line.CreateBound(p, moved[(i + 1) % n])).ToList());
         }
 
         public bool IsOpen()
