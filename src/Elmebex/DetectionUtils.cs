@@ -481,9 +481,9 @@ namespace Elmebex
 			}
 
 			List<Curve> lineList = new List<Curve>();
-			for (int i = 0; i < uniquePoints.Count - 1; i++)
+			for (int i = 0; i < uniquePoints.Count; i++)
 			{
-				lineList.Add(Line.CreateBound(uniquePoints[i], uniquePoints[i + 1]));
+				lineList.Add(Line.CreateBound(uniquePoints[i], uniquePoints[(i + 1) % uniquePoints.Count]));
 			}
 
 			var cleanedCurveLoop = CurveLoop.Create(lineList);
@@ -632,15 +632,15 @@ namespace Elmebex
 
 			if (!string.IsNullOrEmpty(lensName))
 			{
-				// A name like "Lens 2" becomes "FoV_DORI_2". Here that name is used only in the
-				// error message.
+				// A name like "Lens 2" becomes "FoV_DORI_2", the only sub-component used for that
+				// lens.
 				fovFamilyString += lensName.Replace("Lens ", "_");
 			}
 
 			var familyNames = cameraInstance.GetSubComponentIds().Select(q => doc.GetElement(q)).Cast<FamilyInstance>().Select(q => q.Name).ToList();
 
 			Solid mergedfov = null;
-			foreach (var famInstance in cameraInstance.GetSubComponentIds().Select(q => doc.GetElement(q)).Cast<FamilyInstance>())
+			foreach (var famInstance in cameraInstance.GetSubComponentIds().Select(q => doc.GetElement(q)).Cast<FamilyInstance>().Where(q => string.IsNullOrEmpty(lensName) || q.Name == fovFamilyString))
 			{
 				var solids = GetSolids(famInstance.get_Geometry(new Options()));
 

@@ -84,14 +84,18 @@ namespace Elmebex.Tests
         }
 
         [Fact]
-        public void Coverage_of_two_cameras_whose_views_cross_draws_their_overlap()
+        public void Coverage_of_two_cameras_whose_views_cross_draws_their_overlap_and_each_lens_once()
         {
-            var doc = Model();
+            // No floor: nothing clips the hull of the field of view.
+            var doc = SampleModel.CreateEmpty();
             var a = SampleModel.AddCamera(doc, "A", new XYZ(0, 0, 9), 0, 1);
-            var b = SampleModel.AddCamera(doc, "B", new XYZ(20, 20, 9), Math.PI / 2, 1);
+            var b = SampleModel.AddCamera(doc, "B", new XYZ(20, 20, 9), Math.PI / 2, 2);
 
             Assert.Equal(Result.Succeeded, Run(doc, "", out _, a, b));
 
+            var overall = Regions(doc).Where(r => r.Name == "Overall Coverage").ToList();
+            Assert.Equal(3, overall.Count);
+            Assert.All(overall, r => Assert.Single(r.GetBoundaries()));
             var overlap = Regions(doc).Single(r => r.Name == "Overlap Coverage");
             Assert.Equal(4, AreaWithin(overlap, Square(-1, 19, 2)), 1);
             Assert.Equal(0, AreaWithin(overlap, Square(-1, 4, 2)), 6);
