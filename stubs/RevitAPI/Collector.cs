@@ -40,11 +40,6 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public IList<Element> ToElements()
-        {
-            return elements.ToList();
-        }
-
         public IEnumerator<Element> GetEnumerator()
         {
             return elements.GetEnumerator();

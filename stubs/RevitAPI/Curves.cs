@@ -117,10 +117,6 @@ namespace Autodesk.Revit.DB
             return angle;
         }
 
-        public XYZ Center => center;
-
-        public double Radius => radius;
-
         public override double Length => Math.Abs(sweep) * radius;
 
         public override XYZ GetEndPoint(int index)
@@ -228,11 +224,6 @@ namespace Autodesk.Revit.DB
         public bool IsOpen()
         {
             return !curves.Any() || curves.First().GetEndPoint(0).DistanceTo(curves.Last().GetEndPoint(1)) > 0.00256;
-        }
-
-        public int NumberOfCurves()
-        {
-            return curves.Count;
         }
 
         internal CurveLoop Transformed(Transform transform)

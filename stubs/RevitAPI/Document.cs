@@ -27,8 +27,6 @@ namespace Autodesk.Revit.DB
 
         public View ActiveView { get; set; }
 
-        public bool IsModifiable => openTransaction != null;
-
         internal IEnumerable<Element> Elements => elements.Values.ToList();
 
         public Element GetElement(ElementId id)
@@ -167,11 +165,6 @@ namespace Autodesk.Revit.DB
 
         public string Name { get; }
 
-        public TransactionStatus GetStatus()
-        {
-            return status;
-        }
-
         public TransactionStatus Start()
         {
             if (document.openTransaction != null)
@@ -207,7 +200,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit()
         {
             CheckStarted();
-            UpdaterRegistry.Run(document, added.ToList(), modified.ToList());
+            UpdaterRegistry.Run(document, modified.ToList());
             document.openTransaction = null;
             if (document.openGroup != null)
             {

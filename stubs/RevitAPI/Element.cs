@@ -36,8 +36,6 @@ namespace Autodesk.Revit.DB
         }
 
         public BuiltInCategory BuiltInCategory { get; }
-
-        public string Name => BuiltInCategory.ToString().Substring(4);
     }
 
     public partial class Element
@@ -184,8 +182,7 @@ namespace Autodesk.Revit.DB
         None,
         Integer,
         Double,
-        String,
-        ElementId
+        String
     }
 
     public class Definition
@@ -209,7 +206,7 @@ namespace Autodesk.Revit.DB
             IsReadOnly = isReadOnly;
             this.value = value;
             StorageType = value is double ? StorageType.Double : value is int ? StorageType.Integer
-                : value is ElementId ? StorageType.ElementId : StorageType.String;
+                : StorageType.String;
         }
 
         public Element Element { get; }
@@ -235,11 +232,6 @@ namespace Autodesk.Revit.DB
             return value as string;
         }
 
-        public ElementId AsElementId()
-        {
-            return value as ElementId ?? ElementId.InvalidElementId;
-        }
-
         public string AsValueString()
         {
             return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
@@ -258,11 +250,6 @@ namespace Autodesk.Revit.DB
         public bool Set(string s)
         {
             return SetValue(StorageType.String, s);
-        }
-
-        public bool Set(ElementId id)
-        {
-            return SetValue(StorageType.ElementId, id);
         }
 
         bool SetValue(StorageType type, object newValue)
@@ -342,7 +329,7 @@ namespace Autodesk.Revit.DB
             FamilyCategory = new Category(category);
         }
 
-        public Category FamilyCategory { get; }
+        internal Category FamilyCategory { get; }
 
         public ISet<ElementId> GetFamilySymbolIds()
         {
@@ -373,7 +360,6 @@ namespace Autodesk.Revit.DB
         {
             Symbol = symbol;
             Location = new LocationPoint(point, rotation);
-            SuperComponent = superComponent;
             superComponent?.subComponentIds.Add(Id);
         }
 
@@ -384,8 +370,6 @@ namespace Autodesk.Revit.DB
             get => Symbol.Name;
             set => base.Name = value;
         }
-
-        public Element SuperComponent { get; }
 
         public Element Host { get; set; }
 
@@ -599,8 +583,6 @@ namespace Autodesk.Revit.DB
         }
 
         public SketchPlane SketchPlane { get; }
-
-        public Curve GeometryCurve => (Location as LocationCurve).Curve;
     }
 
     public class ModelLine : ModelCurve

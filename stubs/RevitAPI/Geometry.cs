@@ -41,11 +41,6 @@ namespace Autodesk.Revit.DB
             return new XYZ(X * value, Y * value, Z * value);
         }
 
-        public XYZ Divide(double value)
-        {
-            return Multiply(1 / value);
-        }
-
         public XYZ Negate()
         {
             return Multiply(-1);
@@ -69,7 +64,7 @@ namespace Autodesk.Revit.DB
         public XYZ Normalize()
         {
             var length = GetLength();
-            return length == 0 ? this : Divide(length);
+            return length == 0 ? this : Multiply(1 / length);
         }
 
         public double DotProduct(XYZ source)
@@ -263,18 +258,12 @@ namespace Autodesk.Revit.DB
 
     public class IntersectionResult
     {
-        internal IntersectionResult(UV uvPoint, XYZ xyzPoint, double distance)
+        internal IntersectionResult(UV uvPoint)
         {
             UVPoint = uvPoint;
-            XYZPoint = xyzPoint;
-            Distance = distance;
         }
 
         public UV UVPoint { get; }
-
-        public XYZ XYZPoint { get; }
-
-        public double Distance { get; }
     }
 
     public class Mesh : GeometryObject

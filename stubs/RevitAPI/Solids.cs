@@ -147,9 +147,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public IntersectionResult Project(XYZ point)
         {
-            var uv = ToUV(point);
-            var foot = Evaluate(uv);
-            return new IntersectionResult(uv, foot, foot.DistanceTo(point));
+            return new IntersectionResult(ToUV(point));
         }
 
         /// <summary>

@@ -178,18 +178,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Guid SubSchemaGUID { get; internal set; }
 
-        public Schema SubSchema => Schema.Lookup(SubSchemaGUID);
-
         public string Documentation { get; internal set; }
 
         internal ForgeTypeId SpecTypeId { get; set; }
 
         public Schema Schema { get; internal set; }
-
-        public ForgeTypeId GetSpecTypeId()
-        {
-            return SpecTypeId;
-        }
 
         internal Type StoredType
         {

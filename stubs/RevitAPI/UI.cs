@@ -178,8 +178,6 @@ namespace Autodesk.Revit.UI
         }
 
         public string Name { get; }
-
-        public string ToolTip { get; set; }
     }
 
     public class PushButtonData : RibbonItemData
@@ -209,8 +207,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
 
         public string ItemText { get; set; }
-
-        public string ToolTip { get; set; }
     }
 
     public class PushButton : RibbonItem
@@ -219,7 +215,6 @@ namespace Autodesk.Revit.UI
         {
             AssemblyName = data.AssemblyName;
             ClassName = data.ClassName;
-            ToolTip = data.ToolTip;
         }
 
         public string AssemblyName { get; }

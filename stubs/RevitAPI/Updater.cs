@@ -53,27 +53,16 @@ namespace Autodesk.Revit.DB
 
     public class ChangeType
     {
-        internal ChangeType(bool onAddition, bool onModification)
+        internal ChangeType()
         {
-            OnAddition = onAddition;
-            OnModification = onModification;
         }
-
-        internal bool OnAddition { get; }
-
-        internal bool OnModification { get; }
     }
 
     public partial class Element
     {
         public static ChangeType GetChangeTypeAny()
         {
-            return new ChangeType(true, true);
-        }
-
-        public static ChangeType GetChangeTypeElementAddition()
-        {
-            return new ChangeType(true, false);
+            return new ChangeType();
         }
     }
 
@@ -93,24 +82,17 @@ namespace Autodesk.Revit.DB
     public class UpdaterData
     {
         readonly Document document;
-        readonly ICollection<ElementId> added;
         readonly ICollection<ElementId> modified;
 
-        internal UpdaterData(Document document, ICollection<ElementId> added, ICollection<ElementId> modified)
+        internal UpdaterData(Document document, ICollection<ElementId> modified)
         {
             this.document = document;
-            this.added = added;
             this.modified = modified;
         }
 
         public Document GetDocument()
         {
             return document;
-        }
-
-        public ICollection<ElementId> GetAddedElementIds()
-        {
-            return added.ToList();
         }
 
         public ICollection<ElementId> GetModifiedElementIds()
@@ -121,14 +103,8 @@ namespace Autodesk.Revit.DB
 
     public static class UpdaterRegistry
     {
-        class Trigger
-        {
-            public ElementFilter Filter;
-            public ChangeType Change;
-        }
-
         static readonly Dictionary<UpdaterId, IUpdater> updaters = new Dictionary<UpdaterId, IUpdater>();
-        static readonly Dictionary<UpdaterId, List<Trigger>> triggers = new Dictionary<UpdaterId, List<Trigger>>();
+        static readonly Dictionary<UpdaterId, List<ElementFilter>> triggers = new Dictionary<UpdaterId, List<ElementFilter>>();
 
         public static void RegisterUpdater(IUpdater updater)
         {
@@ -138,7 +114,7 @@ namespace Autodesk.Revit.DB
                 throw new InvalidOperationException("The updater is already registered.");
             }
             updaters[id] = updater;
-            triggers[id] = new List<Trigger>();
+            triggers[id] = new List<ElementFilter>();
         }
 
         public static void RegisterUpdater(IUpdater updater, bool isOptional)
@@ -157,7 +133,7 @@ namespace Autodesk.Revit.DB
             {
                 throw new ArgumentException("The updater is not registered.");
             }
-            triggers[id].Add(new Trigger { Filter = filter, Change = change });
+            triggers[id].Add(filter);
         }
 
         public static void UnregisterUpdater(UpdaterId id)
@@ -167,22 +143,17 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// Called by Transaction.Commit: each updater whose trigger passes a changed element runs
+        /// Called by Transaction.Commit: each updater whose trigger passes a modified element runs
         /// once with the elements it matched.
         /// </summary>
-        internal static void Run(Document document, List<ElementId> added, List<ElementId> modified)
+        internal static void Run(Document document, List<ElementId> modified)
         {
             foreach (var pair in updaters.ToList())
             {
-                var ts = triggers[pair.Key];
-                Func<ElementId, bool, bool> matches = (id, addition) => ts.Any(t =>
-                    (addition ? t.Change.OnAddition : t.Change.OnModification)
-                    && document.GetElement(id) is Element e && t.Filter.PassesFilter(e));
-                var a = added.Where(id => matches(id, true)).ToList();
-                var m = modified.Where(id => matches(id, false)).ToList();
-                if (a.Any() || m.Any())
+                var matched = modified.Where(id => document.GetElement(id) is Element e && triggers[pair.Key].Any(t => t.PassesFilter(e))).ToList();
+                if (matched.Any())
                 {
-                    pair.Value.Execute(new UpdaterData(document, a, m));
+                    pair.Value.Execute(new UpdaterData(document, matched));
                 }
             }
         }

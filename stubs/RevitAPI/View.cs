@@ -102,12 +102,9 @@ namespace Autodesk.Revit.DB
     {
         ViewOrientation3D orientation = new ViewOrientation3D(XYZ.Zero, XYZ.BasisZ, XYZ.BasisY);
 
-        View3D(Document document, string name, bool isPerspective) : base(document, name)
+        View3D(Document document, string name) : base(document, name)
         {
-            IsPerspective = isPerspective;
         }
-
-        public bool IsPerspective { get; }
 
         public static View3D CreatePerspective(Document document, ElementId viewFamilyTypeId)
         {
@@ -117,7 +114,7 @@ namespace Autodesk.Revit.DB
             {
                 throw new ArgumentException("The view family type is not a 3D view type.");
             }
-            return new View3D(document, "3D View " + document.Elements.OfType<View3D>().Count(), true);
+            return new View3D(document, "3D View " + document.Elements.OfType<View3D>().Count());
         }
 
         public ViewOrientation3D GetOrientation()
