@@ -22,32 +22,12 @@ namespace ClipperLib
             return X == other.X && Y == other.Y;
         }
 
-        public override bool Equals(object obj)
-        {
-            return obj is IntPoint && Equals((IntPoint)obj);
-        }
-
         public override int GetHashCode()
         {
             unchecked
             {
                 return (X.GetHashCode() * 397) ^ Y.GetHashCode();
             }
-        }
-
-        public static bool operator ==(IntPoint a, IntPoint b)
-        {
-            return a.Equals(b);
-        }
-
-        public static bool operator !=(IntPoint a, IntPoint b)
-        {
-            return !a.Equals(b);
-        }
-
-        public override string ToString()
-        {
-            return "(" + X + ", " + Y + ")";
         }
     }
 
@@ -61,8 +41,7 @@ namespace ClipperLib
     {
         ctIntersection,
         ctUnion,
-        ctDifference,
-        ctXor
+        ctDifference
     }
 
     public class PolyNode
@@ -168,8 +147,6 @@ namespace ClipperLib
                     return Clipper2Lib.ClipType.Union;
                 case ClipType.ctDifference:
                     return Clipper2Lib.ClipType.Difference;
-                case ClipType.ctXor:
-                    return Clipper2Lib.ClipType.Xor;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(type));
             }

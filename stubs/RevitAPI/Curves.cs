@@ -18,8 +18,6 @@ namespace Autodesk.Revit.DB
         public abstract IList<XYZ> Tessellate();
 
         public abstract double Length { get; }
-
-        internal abstract Curve Transformed(Transform transform);
     }
 
     public class Line : Curve
@@ -44,8 +42,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ Direction => end.Subtract(start).Normalize();
 
-        public XYZ Origin => start;
-
         public override double Length => start.DistanceTo(end);
 
         public override XYZ GetEndPoint(int index)
@@ -62,11 +58,6 @@ namespace Autodesk.Revit.DB
         public override IList<XYZ> Tessellate()
         {
             return new List<XYZ> { start, end };
-        }
-
-        internal override Curve Transformed(Transform transform)
-        {
-            return new Line(transform.OfPoint(start), transform.OfPoint(end));
         }
     }
 
@@ -136,14 +127,6 @@ namespace Autodesk.Revit.DB
             int n = Math.Max(2, (int)Math.Ceiling(Math.Abs(sweep) / (Math.PI / 36)));
             return Enumerable.Range(0, n + 1).Select(i => Evaluate((double)i / n, true)).ToList();
         }
-
-        internal override Curve Transformed(Transform transform)
-        {
-            var c = transform.OfPoint(center);
-            var dx = transform.OfVector(XYZ.BasisX);
-            var turn = Math.Atan2(dx.Y, dx.X);
-            return new Arc(c, radius, startAngle + turn, sweep, c.Z);
-        }
     }
 
     public class Ellipse : Curve
@@ -165,11 +148,6 @@ namespace Autodesk.Revit.DB
         }
 
         public override IList<XYZ> Tessellate()
-        {
-            throw new NotSupportedException();
-        }
-
-        internal override Curve Transformed(Transform transform)
         {
             throw new NotSupportedException();
         }
@@ -224,11 +202,6 @@ namespace Autodesk.Revit.DB
         public bool IsOpen()
         {
             return !curves.Any() || curves.First().GetEndPoint(0).DistanceTo(curves.Last().GetEndPoint(1)) > 0.00256;
-        }
-
-        internal CurveLoop Transformed(Transform transform)
-        {
-            return Create(curves.Select(c => c.Transformed(transform)).ToList());
         }
 
         public IEnumerator<Curve> GetEnumerator()

@@ -160,10 +160,7 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name)
         {
             this.document = document;
-            Name = name;
         }
-
-        public string Name { get; }
 
         public TransactionStatus Start()
         {
@@ -304,7 +301,7 @@ namespace Autodesk.Revit.Creation
         public ModelCurve NewModelCurve(Curve curve, SketchPlane sketchPlane)
         {
             document.CheckModifiable();
-            return curve is Line ? new ModelLine(document, curve, sketchPlane) : new ModelCurve(document, curve, sketchPlane);
+            return curve is Line ? new ModelLine(document, curve) : new ModelCurve(document, curve);
         }
     }
 }

@@ -179,7 +179,6 @@ namespace Autodesk.Revit.DB
 
     public enum StorageType
     {
-        None,
         Integer,
         Double,
         String
@@ -368,7 +367,6 @@ namespace Autodesk.Revit.DB
         public override string Name
         {
             get => Symbol.Name;
-            set => base.Name = value;
         }
 
         public Element Host { get; set; }
@@ -382,11 +380,6 @@ namespace Autodesk.Revit.DB
                 var r = (Location as LocationPoint).Rotation;
                 return new XYZ(-Math.Sin(r), Math.Cos(r), 0);
             }
-        }
-
-        public override ElementId GetTypeId()
-        {
-            return Symbol.Id;
         }
 
         public ICollection<ElementId> GetSubComponentIds()
@@ -406,10 +399,8 @@ namespace Autodesk.Revit.DB
 
     public enum WallKind
     {
-        Unknown = -1,
         Basic,
-        Curtain,
-        Stacked
+        Curtain
     }
 
     public class WallType : ElementType
@@ -443,16 +434,7 @@ namespace Autodesk.Revit.DB
     {
         public Color(byte red, byte green, byte blue)
         {
-            Red = red;
-            Green = green;
-            Blue = blue;
         }
-
-        public byte Red { get; }
-
-        public byte Green { get; }
-
-        public byte Blue { get; }
     }
 
     public class FillPattern
@@ -560,34 +542,28 @@ namespace Autodesk.Revit.DB
 
     public class SketchPlane : Element
     {
-        SketchPlane(Document document, Plane plane) : base(document, null)
+        SketchPlane(Document document) : base(document, null)
         {
-            Plane = plane;
         }
-
-        public Plane Plane { get; }
 
         public static SketchPlane Create(Document document, Plane plane)
         {
             document.CheckModifiable();
-            return new SketchPlane(document, plane);
+            return new SketchPlane(document);
         }
     }
 
     public class ModelCurve : Element
     {
-        internal ModelCurve(Document document, Curve curve, SketchPlane sketchPlane) : base(document, null, BuiltInCategory.OST_Lines)
+        internal ModelCurve(Document document, Curve curve) : base(document, null, BuiltInCategory.OST_Lines)
         {
             Location = new LocationCurve(curve);
-            SketchPlane = sketchPlane;
         }
-
-        public SketchPlane SketchPlane { get; }
     }
 
     public class ModelLine : ModelCurve
     {
-        internal ModelLine(Document document, Curve curve, SketchPlane sketchPlane) : base(document, curve, sketchPlane)
+        internal ModelLine(Document document, Curve curve) : base(document, curve)
         {
         }
     }
@@ -618,13 +594,10 @@ namespace Autodesk.Revit.DB
     public interface IFamilyLoadOptions
     {
         bool OnFamilyFound(bool familyInUse, out bool overwriteParameterValues);
-
-        bool OnSharedFamilyFound(Family sharedFamily, bool familyInUse, out FamilySource source, out bool overwriteParameterValues);
     }
 
     public enum FamilySource
     {
-        Project,
         Family
     }
 }

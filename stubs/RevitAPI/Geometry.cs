@@ -173,19 +173,13 @@ namespace Autodesk.Revit.DB
 
     public class Plane
     {
-        Plane(XYZ normal, XYZ origin)
+        Plane()
         {
-            Normal = normal.Normalize();
-            Origin = origin;
         }
-
-        public XYZ Normal { get; }
-
-        public XYZ Origin { get; }
 
         public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
         {
-            return new Plane(normal, origin);
+            return new Plane();
         }
     }
 
@@ -279,7 +273,6 @@ namespace Autodesk.Revit.DB
     public enum BooleanOperationsType
     {
         Union,
-        Difference,
         Intersect
     }
 }

@@ -107,8 +107,6 @@ namespace Autodesk.Revit.DB
             this.edges = edges.ToList();
         }
 
-        public int Size => edges.Count;
-
         public IEnumerator GetEnumerator()
         {
             return edges.GetEnumerator();
@@ -240,8 +238,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType)
         {
-            var type = booleanType == BooleanOperationsType.Union ? ClipType.Union
-                : booleanType == BooleanOperationsType.Intersect ? ClipType.Intersection : ClipType.Difference;
+            var type = booleanType == BooleanOperationsType.Union ? ClipType.Union : ClipType.Intersection;
             var zs = solid0.Pieces.Concat(solid1.Pieces).SelectMany(p => new[] { p.Bottom, p.Top }).Select(z => Math.Round(z, 9)).Distinct().OrderBy(z => z).ToList();
             var pieces = new List<Prism>();
             Paths64 last = null;

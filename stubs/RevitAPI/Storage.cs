@@ -9,10 +9,7 @@ namespace Autodesk.Revit.DB
     {
         public ForgeTypeId(string typeId)
         {
-            TypeId = typeId;
         }
-
-        public string TypeId { get; }
     }
 }
 
@@ -30,10 +27,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         static readonly Dictionary<Guid, Schema> schemas = new Dictionary<Guid, Schema>();
         readonly List<Field> fields;
 
-        internal Schema(Guid guid, string name, List<Field> fields)
+        internal Schema(Guid guid, List<Field> fields)
         {
             GUID = guid;
-            SchemaName = name;
             this.fields = fields;
             foreach (var f in fields)
             {
@@ -42,8 +38,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
 
         public Guid GUID { get; }
-
-        public string SchemaName { get; }
 
         public static Schema Lookup(Guid guid)
         {
@@ -59,11 +53,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             schemas[schema.GUID] = schema;
         }
 
-        public IList<Field> ListFields()
-        {
-            return fields.ToList();
-        }
-
         public Field GetField(string fieldName)
         {
             return fields.FirstOrDefault(f => f.FieldName == fieldName);
@@ -74,7 +63,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         readonly Guid guid;
         readonly List<FieldBuilder> fieldBuilders = new List<FieldBuilder>();
-        string name;
 
         public SchemaBuilder(Guid guid)
         {
@@ -83,7 +71,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public SchemaBuilder SetSchemaName(string schemaName)
         {
-            name = schemaName;
             return this;
         }
 
@@ -119,7 +106,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             {
                 throw new InvalidOperationException("The field " + missing.Field.FieldName + " needs a sub-schema GUID.");
             }
-            var schema = new Schema(guid, name, fieldBuilders.Select(f => f.Field).ToList());
+            var schema = new Schema(guid, fieldBuilders.Select(f => f.Field).ToList());
             Schema.Register(schema);
             return schema;
         }
@@ -147,13 +134,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public FieldBuilder SetDocumentation(string documentation)
         {
-            Field.Documentation = documentation;
             return this;
         }
 
         public FieldBuilder SetSpec(ForgeTypeId specTypeId)
         {
-            Field.SpecTypeId = specTypeId;
             return this;
         }
     }
@@ -177,10 +162,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Type ValueType { get; }
 
         public Guid SubSchemaGUID { get; internal set; }
-
-        public string Documentation { get; internal set; }
-
-        internal ForgeTypeId SpecTypeId { get; set; }
 
         public Schema Schema { get; internal set; }
 
@@ -217,10 +198,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             Schema = schema;
         }
 
-        public Entity(Guid guid) : this(Schema.Lookup(guid))
-        {
-        }
-
         public Schema Schema { get; }
 
         public Guid SchemaGUID => Schema == null ? Guid.Empty : Schema.GUID;
@@ -234,11 +211,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         {
             Check<FieldType>(field);
             values[field.FieldName] = Copy(value);
-        }
-
-        public void Set<FieldType>(string fieldName, FieldType value)
-        {
-            Set(FieldOf(fieldName), value);
         }
 
         public void Set<FieldType>(Field field, FieldType value, ForgeTypeId unitTypeId)
@@ -261,21 +233,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
                 return (FieldType)Activator.CreateInstance(empty);
             }
             return field.ValueType == typeof(Entity) ? (FieldType)(object)new Entity() : default(FieldType);
-        }
-
-        public FieldType Get<FieldType>(string fieldName)
-        {
-            return Get<FieldType>(FieldOf(fieldName));
-        }
-
-        public FieldType Get<FieldType>(Field field, ForgeTypeId unitTypeId)
-        {
-            return Get<FieldType>(field);
-        }
-
-        Field FieldOf(string fieldName)
-        {
-            return Schema?.GetField(fieldName) ?? throw new ArgumentException("The field " + fieldName + " does not belong to the schema.");
         }
 
         void Check<FieldType>(Field field)

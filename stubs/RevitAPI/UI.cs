@@ -40,7 +40,6 @@ namespace Autodesk.Revit.UI
 {
     public enum Result
     {
-        Failed = -1,
         Succeeded = 0,
         Cancelled = 1
     }
@@ -225,16 +224,12 @@ namespace Autodesk.Revit.UI
     public interface IExternalEventHandler
     {
         void Execute(UIApplication app);
-
-        string GetName();
     }
 
     public enum ExternalEventRequest
     {
         Accepted,
-        Pending,
-        Denied,
-        TimedOut
+        Pending
     }
 
     public class ExternalEvent
@@ -276,17 +271,10 @@ namespace Autodesk.Revit.UI
 
     public enum TaskDialogResult
     {
-        None = 0,
         Ok = 1,
         Cancel = 2,
-        Retry = 4,
-        Yes = 6,
-        No = 7,
         Close = 8,
-        CommandLink1 = 1001,
-        CommandLink2 = 1002,
-        CommandLink3 = 1003,
-        CommandLink4 = 1004
+        CommandLink1 = 1001
     }
 
     [Flags]
@@ -294,19 +282,13 @@ namespace Autodesk.Revit.UI
     {
         None = 0,
         Ok = 1,
-        Yes = 2,
-        No = 4,
-        Cancel = 8,
-        Retry = 16,
         Close = 32
     }
 
     public enum TaskDialogCommandLinkId
     {
         CommandLink1 = 1001,
-        CommandLink2 = 1002,
-        CommandLink3 = 1003,
-        CommandLink4 = 1004
+        CommandLink2 = 1002
     }
 
     public class TaskDialog
@@ -374,18 +356,12 @@ namespace Autodesk.Revit.UI.Selection
 {
     public enum ObjectType
     {
-        Nothing,
-        Element,
-        PointOnElement,
-        Edge,
-        Face
+        Element
     }
 
     public interface ISelectionFilter
     {
         bool AllowElement(Element elem);
-
-        bool AllowReference(Reference reference, XYZ position);
     }
 
     public class Selection

@@ -45,10 +45,7 @@ namespace Autodesk.Revit.DB
 
     public enum ChangePriority
     {
-        FloorsRoofsStructuralWalls,
-        DoorsOpeningsWindows,
-        Annotations,
-        Views
+        Annotations
     }
 
     public class ChangeType
@@ -115,11 +112,6 @@ namespace Autodesk.Revit.DB
             }
             updaters[id] = updater;
             triggers[id] = new List<ElementFilter>();
-        }
-
-        public static void RegisterUpdater(IUpdater updater, bool isOptional)
-        {
-            RegisterUpdater(updater);
         }
 
         public static bool IsUpdaterRegistered(UpdaterId id)

@@ -7,20 +7,15 @@ namespace Autodesk.Revit.DB
 {
     public enum DisplayStyle
     {
-        Undefined,
         Wireframe,
         HLR,
-        Shading,
         ShadingWithEdges,
-        Rendering,
         Realistic,
-        FlatColors,
-        RealisticWithEdges
+        FlatColors
     }
 
     public enum ViewDetailLevel
     {
-        Undefined,
         Coarse,
         Medium,
         Fine
@@ -28,9 +23,7 @@ namespace Autodesk.Revit.DB
 
     public enum ViewFamily
     {
-        Invalid,
-        ThreeDimensional,
-        FloorPlan
+        ThreeDimensional
     }
 
     public class ViewFamilyType : ElementType
@@ -87,13 +80,10 @@ namespace Autodesk.Revit.DB
         public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection)
         {
             EyePosition = eyePosition;
-            UpDirection = upDirection;
             ForwardDirection = forwardDirection;
         }
 
         public XYZ EyePosition { get; }
-
-        public XYZ UpDirection { get; }
 
         public XYZ ForwardDirection { get; }
     }
@@ -132,15 +122,12 @@ namespace Autodesk.Revit.DB
 
     public enum ExportRange
     {
-        VisibleRegionOfCurrentView,
-        CurrentView,
         SetOfViews
     }
 
     public enum ZoomFitType
     {
-        FitToPage,
-        Zoom
+        FitToPage
     }
 
     public enum FitDirectionType

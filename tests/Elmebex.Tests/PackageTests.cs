@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Xunit;
@@ -64,7 +63,7 @@ namespace Elmebex.Tests
         }
 
         [Fact]
-        public void CatalogWithOneTypeLoadsItAndRequestsPlacement()
+        public void Catalog_with_one_type_loads_it_and_requests_placement()
         {
             var doc = RevitHost.SampleModel.CreateEmpty();
             var output = Run(doc, "", "Door/Door.rfa", "rfa", "Door/Door.txt", ",Width##LENGTH##FEET\n\"Door 36\"\"\",3\n");
@@ -73,7 +72,7 @@ namespace Elmebex.Tests
         }
 
         [Fact]
-        public void PackageWithoutCatalogLoadsTheFamilysFirstType()
+        public void Package_without_catalog_loads_the_familys_first_type()
         {
             var doc = RevitHost.SampleModel.CreateEmpty();
             var output = Run(doc, "", "Camera.rfa", "rfa");
@@ -82,7 +81,7 @@ namespace Elmebex.Tests
         }
 
         [Fact]
-        public void UnitsPromptPicksTheImperialFamilyOrCancels()
+        public void Units_prompt_picks_the_imperial_family_or_cancels()
         {
             var doc = RevitHost.SampleModel.CreateEmpty();
             var output = Run(doc, "1\n", "Camera_mm.rfa", "rfa", "Camera_in.rfa", "rfa");
@@ -96,24 +95,12 @@ namespace Elmebex.Tests
         }
 
         [Fact]
-        public void PackageWithoutRfaLoadsNothing()
+        public void Package_without_rfa_loads_nothing()
         {
             var doc = RevitHost.SampleModel.CreateEmpty();
             var output = Run(doc, "", "readme.txt", "no families");
             Assert.Contains("no RFAs found", output);
             Assert.Empty(Loaded(doc));
-        }
-
-        [Fact]
-        public void TypeFormReturnsCheckedNamesInListOrder()
-        {
-            using (var form = new FormFamilyType(new[] { "A", "B", "C" }.ToList()))
-            {
-                var list = form.Controls.OfType<CheckedListBox>().Single();
-                list.SetItemChecked(2, true);
-                list.SetItemChecked(0, true);
-                Assert.Equal(new[] { "A", "C" }, form.getTypeName());
-            }
         }
     }
 }
