@@ -30,8 +30,8 @@ namespace Elmebex
             // Among points that share the lowest Y, the first in list order is taken.
             XYZ p0 = points.First(p => p.Y == ymin);
 
-            //Sort the points by angle from p0 to each other.
-            points = points.OrderBy(p => Math.Atan2(p.Y - p0.Y, p.X - p0.X)).ToList();
+            //Sort the points by angle from p0 to each other, the nearer first where angles tie.
+            points = points.OrderBy(p => Math.Atan2(p.Y - p0.Y, p.X - p0.X)).ThenBy(p => p.DistanceTo(p0)).ToList();
 
             //Create an empty stack and push first three points to it. 
             Stack<XYZ> st = new Stack<XYZ>();

@@ -87,7 +87,7 @@ namespace Elmebex
 					{
 					}
 				}
-				if (solids.Any())
+				if (solids.Any(q => q.Item1 == instance.Id.IntegerValue))
 				{
 					Utils.SetFOV(instance, false);
 				}
@@ -105,6 +105,10 @@ namespace Elmebex
 						continue;
 					}
 					var o = SafeBooleanOperation(s1.Item2, s2.Item2, BooleanOperationsType.Intersect);
+					if (o == null)
+					{
+						continue;
+					}
 					if (overlaps == null)
 					{
 						overlaps = o;
@@ -272,6 +276,7 @@ namespace Elmebex
 							}
 						}
 					}
+					t.Commit();
 					return null;
 				}
 
@@ -743,7 +748,8 @@ namespace Elmebex
 			}
 
 			vertices = vertices.Select(q => changePointZ(q, 0)).ToList();
-			if (transform != null)
+			// Face vertices already carry the link transform from getDownFace.
+			if (transform != null && face == null)
 			{
 				vertices = vertices.Select(q => transform.OfPoint(q)).ToList();
 			}

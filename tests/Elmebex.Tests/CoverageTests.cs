@@ -84,6 +84,23 @@ namespace Elmebex.Tests
         }
 
         [Fact]
+        public void Coverage_hides_what_lies_behind_a_column_in_a_moved_link()
+        {
+            var doc = Model();
+            var linked = new Document();
+            var column = new FamilyInstance(new FamilySymbol(new Family(linked, "Column", BuiltInCategory.OST_Columns), "Column"), new XYZ(0, 1, 0));
+            column.AddGeometry(GeometryCreationUtilities.CreateExtrusionGeometry(Square(-1, 0, 2), XYZ.BasisZ, 10));
+            new RevitLinkInstance(doc, "Link", linked, Transform.CreateTranslation(new XYZ(0, 10, 0)));
+            var camera = SampleModel.AddCamera(doc, "Camera", new XYZ(0, 0, 9), 0, 1);
+
+            Assert.Equal(Result.Succeeded, Run(doc, "", out _, camera));
+
+            var overall = Regions(doc).First(r => r.Name == "Overall Coverage");
+            Assert.Equal(1, AreaWithin(overall, Square(-0.5, 5, 1)), 1);
+            Assert.Equal(0, AreaWithin(overall, Square(-0.5, 14, 1)), 6);
+        }
+
+        [Fact]
         public void Coverage_of_two_cameras_whose_views_cross_draws_their_overlap_and_each_lens_once()
         {
             // No floor: nothing clips the hull of the field of view.
