@@ -118,7 +118,7 @@ namespace Elmebex.OptionSelector
             SetIntUI(chkIdentification, Utils.nameIdentification);
             SetIntUI(chkFieldOfView, Utils.FovVisibleParameterNames);
 
-            view = UpdateView();
+            UpdateView(view);
         }
 
         /// <summary>
@@ -244,6 +244,9 @@ namespace Elmebex.OptionSelector
                 }
 
                 v = Utils.MakeView(fi, v, GetDisplayStyle(), GetLens());
+                // Kept at once, so the view is reused and deleted at close even if the export
+                // fails.
+                view = v;
 
                 // Without a usable view nothing is exported and the old image stays.
                 if (v == null || !v.IsValidObject)
@@ -264,10 +267,16 @@ namespace Elmebex.OptionSelector
                 var uiApp = new UIApplication(doc.Application);
                 // Task dialogs raised during the export are answered by Uiapp_DialogBoxShowing, so
                 // the export does not wait for user input. The handler is detached again once
-                // ExportImage returns.
+                // ExportImage returns or throws.
                 uiApp.DialogBoxShowing += Uiapp_DialogBoxShowing;
-                doc.ExportImage(imageOptions);
-                uiApp.DialogBoxShowing -= Uiapp_DialogBoxShowing;
+                try
+                {
+                    doc.ExportImage(imageOptions);
+                }
+                finally
+                {
+                    uiApp.DialogBoxShowing -= Uiapp_DialogBoxShowing;
+                }
 
                 // ExportImage does not write to FilePath as given; it appends a name Revit derives
                 // from the view, which GetFileName returns. The preview is therefore loaded from
@@ -291,7 +300,7 @@ namespace Elmebex.OptionSelector
             if (te != null)
             {
                 te.OverrideResult((int)Autodesk.Revit.UI.TaskDialogResult.Ok);
-                te.OverrideResult((int)Autodesk.Revit.UI.TaskDialogCommonButtons.Close);
+                te.OverrideResult((int)Autodesk.Revit.UI.TaskDialogResult.Close);
             }
         }
 
@@ -359,14 +368,14 @@ namespace Elmebex.OptionSelector
                 // append duplicates.
                 cboLensOption.Items.Clear();
                 // The options parameter holds one option per line, each starting with its integer
-                // id. The line whose text starts with the current desired id is preselected, e.g.
-                // id 2 selects "2 Wide".
+                // id. The line whose first space-separated token is the current desired id is
+                // preselected, e.g. id 2 selects "2 Wide" and not "20 Wide".
                 foreach (var p in lensOptions.AsString().Split('\n'))
                 {
                     if (!string.IsNullOrEmpty(p))
                     {
                         cboLensOption.Items.Add(p);
-                        if (p.StartsWith(id.ToString())) cboLensOption.SelectedItem = p;
+                        if (p.Split(' ')[0] == id.ToString()) cboLensOption.SelectedItem = p;
                     }
                 }
             }
@@ -405,6 +414,12 @@ namespace Elmebex.OptionSelector
         private void btnRight_Click(object sender, RoutedEventArgs e)
         {
             pan -= (Utils.DegreesToRadians(panIncrementDegrees));
+            // Pan has the same floor of zero as typed input.
+            if (pan <= 0.0)
+            {
+                pan = 0.0;
+                btnRight.IsEnabled = false;
+            }
             txtPan.Text = Utils.RadiansToDegrees(pan).ToString();
             Pan();
         }
@@ -837,12 +852,21 @@ namespace Elmebex.OptionSelector
         }
 
         /// <summary>
-        /// Changing lens changes which parameter names apply, so enabled states and lens options
-        /// are rebuilt before the refresh.
+        /// Changing lens changes which parameter names apply, so the lens's values are reloaded
+        /// and enabled states and lens options are rebuilt before the refresh.
         /// </summary>
         private void rdoLens_Checked(object sender, RoutedEventArgs e)
         {
+            var lens = GetLensWithSpace();
+            zoom = Utils.GetParamDouble(fi, lens + zoomParamName);
+            pan = Utils.GetParamDouble(fi, lens + panParamName);
+            tilt = Utils.GetParamDouble(fi, lens + tiltParamName);
+            rotation = Utils.GetParamDouble(fi, lens + rotParamName);
             SetButtonTextBoxEnabled();
+            txtRotation.Text = Utils.RadiansToDegrees(rotation).ToString();
+            txtPan.Text = Utils.RadiansToDegrees(pan).ToString();
+            txtTilt.Text = Utils.RadiansToDegrees(tilt).ToString();
+            txtZoom.Text = zoom.ToString();
             UpdateView(view);
         }
 
