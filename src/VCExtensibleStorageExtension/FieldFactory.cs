@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System;
 using Autodesk.Revit.DB.ExtensibleStorage;
@@ -10,7 +11,7 @@ namespace VCExtensibleStorageExtension
     class FieldFactory : IFieldFactory
     {
         /// <summary>
-        /// Picks a creator by property type. A generic type must implement IList&lt;T&gt; or
+        /// Picks a creator by property type. A generic type must be or implement IList&lt;T&gt; or
         /// IDictionary&lt;TKey, TValue&gt;, and the first matching interface decides. Every
         /// non-generic type, arrays such as int[] included, goes to the simple creator. A generic
         /// type that matches neither interface throws NotSupportedException, so no field is added
@@ -22,7 +23,7 @@ namespace VCExtensibleStorageExtension
             Type propertyType = propertyInfo.PropertyType;
             if (propertyType.IsGenericType)
             {
-                Type[] interfaces = propertyType.GetInterfaces();
+                Type[] interfaces = propertyType.GetInterfaces().Prepend(propertyType).ToArray();
 
                 foreach (Type interfaceType in interfaces)
                 {

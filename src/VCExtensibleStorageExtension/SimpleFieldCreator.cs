@@ -36,9 +36,9 @@ namespace VCExtensibleStorageExtension
             catch (Exception ex)
             {
                 // Any failure from the schema builder or the attribute lookup is shown to the user
-                // and returns null, so callers get a null builder instead of an exception.
+                // and then thrown on, so no schema is built without the field.
                 System.Windows.Forms.MessageBox.Show("Yuck " + propertyInfo.Name + "\n" + ex.Message);
-                return null;
+                throw;
             }
             
         }

@@ -33,6 +33,12 @@ namespace Elmebex.Tests
 
             [Field]
             public Note Note { get; set; }
+
+            [Field]
+            public IList<int> Ids { get; set; }
+
+            [Field]
+            public IDictionary<int, string> Names { get; set; }
         }
 
         [Schema("3B1B2C52-8E0F-4C35-9A55-2B7C0D6E1A03", "setSchema")]
@@ -64,6 +70,8 @@ namespace Elmebex.Tests
                 Tags = new List<string> { "a", "b" },
                 Scores = new Dictionary<string, int> { { "x", 1 }, { "y", 2 } },
                 Note = new Note { Text = "hello" },
+                Ids = new List<int> { 3, 4 },
+                Names = new Dictionary<int, string> { { 5, "e" } },
             });
 
             var back = element.GetEntity<Record>();
@@ -72,6 +80,8 @@ namespace Elmebex.Tests
             Assert.Equal(new[] { "a", "b" }, back.Tags);
             Assert.Equal(2, back.Scores["y"]);
             Assert.Equal("hello", back.Note.Text);
+            Assert.Equal(new[] { 3, 4 }, back.Ids);
+            Assert.Equal("e", back.Names[5]);
         }
 
         [Fact]
