@@ -31,10 +31,6 @@ namespace VCExtensibleStorageExtension
                     continue;
                 }
                 FieldBuilder fieldBuilder = fieldFactory.CreateField(schemaBuilder, propertyInfo);
-                if (fieldBuilder == null)
-                {
-                    continue;
-                }
                 if (!string.IsNullOrEmpty(fieldAttribute.Documentation))
                 {
                     fieldBuilder.SetDocumentation(fieldAttribute.Documentation);
