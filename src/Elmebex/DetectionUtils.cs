@@ -30,8 +30,8 @@ namespace Elmebex
 		};
 
 		/// <summary>
-		/// Must stay equal to the literal in the Schema attribute below, since both identify the
-		/// same storage schema.
+		/// Kept const so the Schema attribute below can use it; regionSchemaGUID parses the same
+		/// string.
 		/// </summary>
 		public const string regionString = "68E042C8-CC48-4B75-807C-FF3E74B2EEE4";
 		private const double _inch = 1.0 / 12.0;
@@ -45,7 +45,7 @@ namespace Elmebex
 		/// Every filled region this class creates is tagged with this entity so it can be told
 		/// apart from other regions.
 		/// </summary>
-		[Schema("68E042C8-CC48-4B75-807C-FF3E74B2EEE4", "regionSchema")]
+		[Schema(regionString, "regionSchema")]
 		public class RegionEntity :IRevitEntity
 		{
 			[Field]
@@ -72,7 +72,7 @@ namespace Elmebex
 				}
 				foreach (var lensName in names)
 				{
-					var cFovLoops = impl(instance, lensName);
+					var cFovLoops = GetLensCoverageLoops(instance, lensName);
 					if (cFovLoops == null || !cFovLoops.Any()) continue;
 
 					try
@@ -331,7 +331,7 @@ namespace Elmebex
 		/// Returns the plan outline seen by one lens on the camera's level, or null after telling
 		/// the user why.
 		/// </summary>
-		private static List<CurveLoop> impl(FamilyInstance cameraInstance, string lensName)
+		private static List<CurveLoop> GetLensCoverageLoops(FamilyInstance cameraInstance, string lensName)
 		{
 			var doc = cameraInstance.Document;
 			var cameraPosition = (cameraInstance.Location as LocationPoint).Point;
@@ -360,7 +360,7 @@ namespace Elmebex
 
 			var elevationPlane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, cameraLevel.ProjectElevation));
 
-			List<CurveLoop> curveLoops0 = new List<CurveLoop>();
+			List<CurveLoop> hullLoops = new List<CurveLoop>();
 
 			// Each disjoint piece is flattened to its own convex hull, so separate lobes stay as
 			// separate loops.
@@ -371,12 +371,12 @@ namespace Elmebex
 				List<XYZ> projPoints = ProjectSolidVerticesOnLevel(cameraLevel, splitSolid);
 				List<XYZ> hull = ConvexHull.ComputeConvexHull(projPoints);
 				var loop = CreateCurveLoop(hull, doc.Application.ShortCurveTolerance);
-				curveLoops0.Add(loop);
+				hullLoops.Add(loop);
 			}
 
-			if (curveLoops0.Count == 0) return null;
+			if (hullLoops.Count == 0) return null;
 
-			var cFov = new clipper(curveLoops0);
+			var cFov = new clipper(hullLoops);
 			// The unclipped outline is kept and passed to ProcessElement alongside the clipped
 			// one.
 			var cFovOriginal = cFov;
@@ -461,15 +461,15 @@ namespace Elmebex
 
 		private static List<XYZ> ProjectSolidVerticesOnLevel(Level level, Solid splitSolid)
 		{
-			List<XYZ> pointList0 = new List<XYZ>();
+			List<XYZ> projectedPoints = new List<XYZ>();
 			foreach (Edge edge in splitSolid.Edges)
 			{
 				// Tessellating edges adds points along curved edges, so arcs are bounded in the
 				// hull.
-				pointList0.AddRange(edge.Tessellate().Select(v => new XYZ(v.X, v.Y, level.ProjectElevation)));
+				projectedPoints.AddRange(edge.Tessellate().Select(v => new XYZ(v.X, v.Y, level.ProjectElevation)));
 			}
 
-			return pointList0;
+			return projectedPoints;
 		}
 
 		private static CurveLoop CreateCurveLoop(List<XYZ> points, double tolerance)
@@ -529,8 +529,8 @@ namespace Elmebex
 		private static clipper ProcessElement(Level level, clipper cFov, Element e, Transform transform, XYZ pt, clipper cFovOriginal)
 		{
 			var doc = level.Document;
-			var wallSolids = GetSolids(e.get_Geometry(new Options()));
-			var face = getDownFace(wallSolids, transform);
+			var elementSolids = GetSolids(e.get_Geometry(new Options()));
+			var face = getDownFace(elementSolids, transform);
 
 			// Non-curtain walls cast a shadow per segment of their plan outline. Other elements
 			// cast one wedge from their down face, or from their location curve when they have
@@ -625,8 +625,7 @@ namespace Elmebex
 				}
 			}
 
-			var finalResults = elements;
-			return finalResults;
+			return elements;
 		}
 
 		private static Solid GetCameraFOV(FamilyInstance cameraInstance, string lensName)
@@ -680,9 +679,6 @@ namespace Elmebex
 				}
 				foreach (Face geometryObject in solid.Faces)
 				{
-					var face = geometryObject as PlanarFace;
-					if (face == null) continue;
-
 					if (geometryObject is PlanarFace pface)
 					{
 						// Accepts faces within about 26° of straight down, since cos 26° ≈ 0.9.
@@ -692,7 +688,7 @@ namespace Elmebex
 							continue;
 						}
 
-						return face;
+						return pface;
 					}
 				}
 			}
@@ -850,7 +846,7 @@ namespace Elmebex
 			var wallSolids = GetSolids(wall.get_Geometry(new Options()));
 
 			if (transform != null) wallSolids = wallSolids.Select(s => SolidUtils.CreateTransformed(s, transform)).ToList();
-			List<PlanarFace> dnFaces = new List<PlanarFace>();
+			List<PlanarFace> horizontalFaces = new List<PlanarFace>();
 
 
 			foreach (Solid geometryObject in wallSolids)
@@ -863,70 +859,70 @@ namespace Elmebex
 						|| planarFace.FaceNormal.IsAlmostEqualTo(XYZ.BasisZ.Negate())
 						))
 					{
-						dnFaces.Add(planarFace);
+						horizontalFaces.Add(planarFace);
 					}
 				}
 			}
 
 			var wallCf = new clipper(new List<CurveLoop>());
-			foreach (var dnFace in dnFaces)
+			foreach (var horizontalFace in horizontalFaces)
 			{
-				var loops = dnFace.GetEdgesAsCurveLoops();
+				var loops = horizontalFace.GetEdgesAsCurveLoops();
 				foreach (var loop in loops)
 				{
 					wallCf = new clipper(wallCf.Add(new List<CurveLoop> { loop }));
 				}
 			}
 
-			double max = dnFaces.Max(f => f.Origin.Z);
-			double min = dnFaces.Min(f => f.Origin.Z);
+			double max = horizontalFaces.Max(f => f.Origin.Z);
+			double min = horizontalFaces.Min(f => f.Origin.Z);
 
 
 
-			var wallFacesNormalDowns = dnFaces
+			var wallFacesNormalDowns = horizontalFaces
 				.Where(pf => pf.FaceNormal.IsAlmostEqualTo(XYZ.BasisZ.Negate()))
 				.Where(pf => pf.Origin.Z > min && pf.Origin.Z < max)
 				.ToList();
 
 			double maxElevationFromLevel = 2.0;
-			var wallFacesNormalUps2 = dnFaces
+			var wallFacesNormalUps = horizontalFaces
 				.Where(pf => pf.FaceNormal.IsAlmostEqualTo(XYZ.BasisZ))
 				.Where(pf => pf.Origin.Z > min && pf.Origin.Z < max)
 				.Where(pf => pf.Origin.Z - maxElevationFromLevel > level.ProjectElevation)
 				.ToList();
 
 
-			var debugTextNoteFilter = new List<BuiltInCategory>
+			var openingCategories = new List<BuiltInCategory>
 			{
 				BuiltInCategory.OST_Doors,
 				BuiltInCategory.OST_Windows,
 			};
 
-			var debugTextNotePositions = wall.GetDependentElements(new ElementMulticategoryFilter(debugTextNoteFilter))
+			var openingPositions = wall.GetDependentElements(new ElementMulticategoryFilter(openingCategories))
 				.Select(id => wall.Document.GetElement(id))
 				.Where(e => e.Location is LocationPoint)
 				.Select(e => (e.Location as LocationPoint).Point).ToList();
 
 
-			if (transform != null) debugTextNotePositions = debugTextNotePositions.Select(p => transform.OfPoint(p)).ToList();
+			if (transform != null) openingPositions = openingPositions.Select(p => transform.OfPoint(p)).ToList();
 
-			var curveLoopsDown = new List<PlanarFace>();
+			var cutFaces = new List<PlanarFace>();
 			foreach (var wallFace in wallFacesNormalDowns)
 			{
-				bool alreadyHasPt = false;
-				foreach (var debugtextnode in debugTextNotePositions)
+				bool hasOpening = false;
+				foreach (var openingPosition in openingPositions)
 				{
-					var result = wallFace.Project(debugtextnode);
+					var result = wallFace.Project(openingPosition);
 					if (result != null && wallFace.IsInside(result.UVPoint))
 					{
-						alreadyHasPt = true;
+						hasOpening = true;
 						break;
 					}
 				}
-				if (alreadyHasPt) continue;
+				if (hasOpening) continue;
 
 				bool hasWall = false;
-				foreach (var up in wallFacesNormalUps2)
+				foreach (var up in wallFacesNormalUps)
 				{
 					var boundingBox = up.GetBoundingBox();
 					var midUV = new UV((boundingBox.Min.U + boundingBox.Max.U) / 2, (boundingBox.Min.V + boundingBox.Max.V) / 2);
@@ -944,16 +940,16 @@ namespace Elmebex
 					continue;
 				}
 
-				curveLoopsDown.Add(wallFace);
+				cutFaces.Add(wallFace);
 			}
 
 
-			foreach (var res in curveLoopsDown)
+			foreach (var cutFace in cutFaces)
 			{
-				foreach (var originalCurveLoop in res.GetEdgesAsCurveLoops())
+				foreach (var originalCurveLoop in cutFace.GetEdgesAsCurveLoops())
 				{
 					// Each cut is offset by 0.01 ft before it is subtracted.
-					var curveLoop = CurveLoop.CreateViaOffset(originalCurveLoop, 0.01, res.FaceNormal);
+					var curveLoop = CurveLoop.CreateViaOffset(originalCurveLoop, 0.01, cutFace.FaceNormal);
 					wallCf = new clipper(wallCf.Subtract(new List<CurveLoop> { curveLoop }));
 				}
 			}
