@@ -55,7 +55,7 @@ namespace Elmebex
             {
                 if (minLength > -lnft)
                 {
-                    return (long)0;
+                    return 0;
                 }
                 else
                 {

@@ -207,8 +207,8 @@ namespace Elmebex.OptionSelector
 
                 // A true result lets the preview run. False shows the error text, hides the image
                 // border and skips the export, returning null.
-                bool bInvalid = Utils.IsCameraValid(fi, bAlert: false);
-                if (bInvalid)
+                bool bValid = Utils.IsCameraValid(fi, bAlert: false);
+                if (bValid)
                 {
                     txtNote.Visibility = Visibility.Visible;
                     txtError.Visibility = Visibility.Hidden;
@@ -263,7 +263,7 @@ namespace Elmebex.OptionSelector
 
 
 
-                var _fileName = ImageExportOptions.GetFileName(doc, v.Id);
+                var viewFileName = ImageExportOptions.GetFileName(doc, v.Id);
                 var uiApp = new UIApplication(doc.Application);
                 // Task dialogs raised during the export are answered by Uiapp_DialogBoxShowing, so
                 // the export does not wait for user input. The handler is detached again once
@@ -281,7 +281,7 @@ namespace Elmebex.OptionSelector
                 // ExportImage does not write to FilePath as given; it appends a name Revit derives
                 // from the view, which GetFileName returns. The preview is therefore loaded from
                 // the 8-character prefix joined with that suffix.
-                var filepath = Path.Combine(directoryToConvert, fileName + _fileName + ".jpg");
+                var filepath = Path.Combine(directoryToConvert, fileName + viewFileName + ".jpg");
                 viewImage.Source =
                     new System.Windows.Media.Imaging.BitmapImage(new Uri(filepath));
 
@@ -385,8 +385,8 @@ namespace Elmebex.OptionSelector
         {
             // A parameter missing under the current lens prefix is treated like a read-only one,
             // disabling both buttons and the text box.
-            var prot = fi.LookupParameter(GetLensWithSpace() + paramName);
-            if (prot == null || prot.IsReadOnly)
+            var param = fi.LookupParameter(GetLensWithSpace() + paramName);
+            if (param == null || param.IsReadOnly)
             {
                 btn1.IsEnabled = false;
                 btn2.IsEnabled = false;
